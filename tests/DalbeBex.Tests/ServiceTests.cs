@@ -52,8 +52,8 @@ namespace DalbeBex.Tests
             DateTime start = DateTime.Now;
             Execute("INSERT INTO \"" + schema + "\".tbl_projectdetails (projectid, projectname, iswindows, sship, sshusername, sshpwd) VALUES (@Ssh, 'over ssh', 'N', 'localhost', @User, @Password), (@Local, 'local', 'Y', '', '', '')",
                 ("Ssh", runId + "-ssh"), ("Local", runId + "-local"), ("User", SshUser), ("Password", SshPassword));
-            AddOneTimeJob(failingJob, failing, runId + "-ssh", start.AddSeconds(4));
-            AddOneTimeJob(sshJob, first + "," + second, runId + "-ssh", start.AddSeconds(7));
+            AddOneTimeJob(failingJob, failing, runId + "-ssh", start.AddSeconds(5));
+            AddOneTimeJob(sshJob, first + "," + second, runId + "-ssh", start.AddSeconds(8));
             AddOneTimeJob(localJob, local, runId + "-local", start.AddSeconds(20));
 
             IHost host = Program.CreateHostBuilder(new string[0]).Build();
