@@ -90,9 +90,10 @@ namespace DalbeBex
                             {
                                 // PKCS7 plaintext is never longer than its ciphertext, so this
                                 // buffer is large enough; only decryptedByteCount bytes are
-                                // decoded.
+                                // decoded. One Read may return only part of the text, so
+                                // ReadAtLeast reads until the buffer is full or the stream ends.
                                 var plainTextBytes = new byte[cipherTextBytes.Length];
-                                var decryptedByteCount = cryptoStream.Read(plainTextBytes, 0, plainTextBytes.Length);
+                                var decryptedByteCount = cryptoStream.ReadAtLeast(plainTextBytes, plainTextBytes.Length, false);
                                 memoryStream.Close();
                                 cryptoStream.Close();
                                 return Encoding.UTF8.GetString(plainTextBytes, 0, decryptedByteCount);
