@@ -609,7 +609,7 @@ namespace DalbeBex
                                     Directory.CreateDirectory(OpFileDir);
                                     if (isWindow == false) // unix is running here
                                     {
-                                        Grant777Permission("sudo chmod 777 " + QuoteArgument(OpFileDir, false));
+                                        Grant777Permission("sudo chmod 755 " + QuoteArgument(OpFileDir, false));
                                     }
                                 }
                                 sCmd = ExecPapermill(MultipleOpfiles[i], OpFilename, OpFileDir, isWindow);

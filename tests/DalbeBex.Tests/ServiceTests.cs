@@ -78,6 +78,7 @@ namespace DalbeBex.Tests
                 foreach (string output in outputs)
                 {
                     Assert.Equal(Path.Combine(folder, "JobsOpFiles"), Path.GetDirectoryName(output));
+                    Assert.False(File.GetUnixFileMode(Path.GetDirectoryName(output)).HasFlag(UnixFileMode.OtherWrite));
                     Assert.True(File.Exists(output));
                     JToken papermill = JObject.Parse(File.ReadAllText(Path.ChangeExtension(output, ".ipynb")))["metadata"]["papermill"];
                     DataRow row = sshHistory.Select("opdir = '" + output + "'").Single();
