@@ -28,6 +28,7 @@ namespace DalbeBex
 
         private TaskScheduler _taskScheduler = null;
         private bool _shutdownFlag;
+        private readonly object _shutdownLock = new object();
         #region file declaration
         DbModel dbModel;
         NpgsqlConnection conn;
@@ -118,7 +119,7 @@ namespace DalbeBex
         public override async Task StopAsync(CancellationToken cancellationToken)
         {
 
-            lock (_taskScheduler)
+            lock (_shutdownLock)
             {
 
                 _shutdownFlag = true;
@@ -132,7 +133,8 @@ namespace DalbeBex
         /// <summary>
         /// RunService sets lTaskRunning before the delay, so after 30 s the loop ends unless a
         /// trigger task has cleared the flag meanwhile. In that case another worker with a new
-        /// scheduler is started. Cancelling the token ends the delay with TaskCanceledException.
+        /// scheduler is started, and it disables the previous scheduler. Cancelling the token ends
+        /// the delay with TaskCanceledException.
         /// </summary>
         protected override async Task ExecuteAsync(CancellationToken stoppingToken)
         {
@@ -158,12 +160,18 @@ namespace DalbeBex
         }
 
         /// <summary>
-        /// Builds and fills a new scheduler and enables it. It then holds this thread, checking the
-        /// shutdown flag every 100 ms until StopAsync sets it.
+        /// Disables the previous scheduler, if any, then builds and fills a new one and enables it.
+        /// It then holds this thread, checking the shutdown flag every 100 ms until StopAsync sets
+        /// it.
         /// </summary>
         private void Worker_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
             writeInfoLogEntry("3");
+            // A reload replaces the scheduler, so the one it replaces stops firing.
+            if (_taskScheduler != null)
+            {
+                _taskScheduler.Enabled = false;
+            }
             _taskScheduler = new TaskScheduler();
             loadItems();
             _taskScheduler.Enabled = true;
@@ -172,7 +180,7 @@ namespace DalbeBex
 
             do
             {
-                lock (_taskScheduler)
+                lock (_shutdownLock)
                 {
                     flagCopy = _shutdownFlag;
                 }

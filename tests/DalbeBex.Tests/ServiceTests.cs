@@ -54,7 +54,8 @@ namespace DalbeBex.Tests
                 ("Ssh", runId + "-ssh"), ("Local", runId + "-local"), ("User", SshUser), ("Password", SshPassword));
             AddOneTimeJob(failingJob, failing, runId + "-ssh", start.AddSeconds(5));
             AddOneTimeJob(sshJob, first + "," + second, runId + "-ssh", start.AddSeconds(8));
-            AddOneTimeJob(localJob, local, runId + "-local", start.AddSeconds(20));
+            // Due after the service reloads its schedule, 30 s after the start.
+            AddOneTimeJob(localJob, local, runId + "-local", start.AddSeconds(40));
 
             IHost host = Program.CreateHostBuilder(new string[0]).Build();
             try
@@ -65,6 +66,8 @@ namespace DalbeBex.Tests
                 {
                     await Task.Delay(500);
                 }
+                // Time for a second firing of the local job to show.
+                await Task.Delay(3000);
                 Task stopping = host.StopAsync();
                 Assert.Same(stopping, await Task.WhenAny(stopping, Task.Delay(15000)));
 
