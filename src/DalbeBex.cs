@@ -358,12 +358,12 @@ namespace DalbeBex
                         {
                             string subJobId = Guid.NewGuid().ToString();
                             // The schema, the new subjob id and both times are formatted into the
-                            // SQL text. The times use DateTime.ToString under the current culture,
-                            // so the database must accept that format. The other columns are
+                            // SQL text. The times use the sortable ISO 8601 form, which reads the
+                            // same under any culture and DateStyle. The other columns are
                             // copied from the job's scheduler row, so no history row is written
                             // when the jobid has no row.
                             cmd.CommandText = string.Format(@"INSERT INTO ""{0}"".""tbl_schdulerhistory""(jobid, jobname, triggerdate, opdir, status,tag,iswindow,subjobid,starttime,endtime,projectid)
-                                        select jobid,tagname as jobname,triggerdate,@OpDir as opdir,@Status as status,tag,iswindow,'{1}' as subjobid,'{2}' as starttime,'{3}' as endtime,projectid from ""{4}"".""tbl_scheduler"" where jobid = @JobId", sSchema, subJobId, startTime, endTime, sSchema);
+                                        select jobid,tagname as jobname,triggerdate,@OpDir as opdir,@Status as status,tag,iswindow,'{1}' as subjobid,'{2:s}' as starttime,'{3:s}' as endtime,projectid from ""{4}"".""tbl_scheduler"" where jobid = @JobId", sSchema, subJobId, startTime, endTime, sSchema);
                             cmd.Parameters.Add(new NpgsqlParameter("@OpDir", opNameChk[j]));
                             cmd.Parameters.Add(new NpgsqlParameter("@Status", status));
                             cmd.Parameters.Add(new NpgsqlParameter("@JobId", jobId));

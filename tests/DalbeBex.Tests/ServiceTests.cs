@@ -5,6 +5,7 @@ using Npgsql;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -39,6 +40,9 @@ namespace DalbeBex.Tests
         [Fact]
         public async Task ScheduledJobsRunTheirNotebooksAndRecordTheResults()
         {
+            // A day-first culture with its own calendar year, which the service and its tasks take
+            // over from this test.
+            CultureInfo.CurrentCulture = new CultureInfo("th-TH");
             string folder = Path.Combine(Path.GetTempPath(), "dalbebex-" + runId);
             Directory.CreateDirectory(folder);
             string first = WriteNotebook(folder, "first", "print(6 * 7)");
