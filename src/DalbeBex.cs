@@ -204,6 +204,8 @@ namespace DalbeBex
         private void Update_tbl_scheduler(string opFileDir, string jobId)
         {
             writeInfoLogEntry("Update Table");
+            // Jobs finish on their own tasks, so each call uses a connection of its own.
+            using NpgsqlConnection conn = new NpgsqlConnection(dbModel.ConnectionString());
             string opFile = string.Empty;
             string sProjectid = string.Empty;
             // Only jobid is a parameter; the schema name is placed in the SQL text between double
@@ -234,9 +236,9 @@ namespace DalbeBex
                 cmd.Connection = conn;
                 conn.Open();
                 int res = cmd.ExecuteNonQuery();
+                conn.Close();
                 if (res > 0)
                 {
-                    conn.Close();
                     writeInfoLogEntry("Update Op Psql " + res);
                 }
 
@@ -254,6 +256,8 @@ namespace DalbeBex
         private void AddSchedulerhistory(string jobId, string opFileDir, string projectid)
         {
             writeInfoLogEntry("Add Scheduler History");
+            // Jobs finish on their own tasks, so each call uses a connection of its own.
+            using NpgsqlConnection conn = new NpgsqlConnection(dbModel.ConnectionString());
             // These are declared outside the loop, so a PENDING file records the times of the file
             // before it, or DateTime's default for the first file.
             DateTime startTime = new DateTime();
@@ -370,9 +374,9 @@ namespace DalbeBex
                             cmd.Connection = conn;
                             conn.Open();
                             int res = cmd.ExecuteNonQuery();
+                            conn.Close();
                             if (res > 0)
                             {
-                                conn.Close();
                                 writeInfoLogEntry("Add SchedulerHistory Psql " + res);
                             }
                         }
@@ -390,9 +394,9 @@ namespace DalbeBex
                             cmd1.Connection = conn;
                             conn.Open();
                             int res = cmd1.ExecuteNonQuery();
+                            conn.Close();
                             if (res > 0)
                             {
-                                conn.Close();
                                 writeInfoLogEntry("Update Scheduler Status Psql " + res);
                             }
                         }

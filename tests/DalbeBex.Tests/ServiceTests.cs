@@ -49,7 +49,7 @@ namespace DalbeBex.Tests
             string second = WriteNotebook(folder, "second", "print('second')");
             string local = WriteNotebook(folder, "local", "print('local')");
             string failing = WriteNotebook(folder, "failing", "raise ValueError('broken notebook')");
-            string sshJob = runId + "-ssh", localJob = runId + "-local", failingJob = runId + "-failing";
+            string sshJob = runId + "-ssh", localJob = runId + "-local", failingJob = runId + "-failing", goneJob = runId + "-gone";
             string logFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs", "TaskScheduler", DateTime.Now.Day + "_" + DateTime.Now.Month + "_" + DateTime.Now.Year);
             long logStart = File.Exists(logFile) ? new FileInfo(logFile).Length : 0;
 
@@ -58,6 +58,8 @@ namespace DalbeBex.Tests
                 ("Ssh", runId + "-ssh"), ("Local", runId + "-local"), ("User", SshUser), ("Password", SshPassword));
             AddOneTimeJob(failingJob, failing, runId + "-ssh", start.AddSeconds(5));
             AddOneTimeJob(sshJob, first + "," + second, runId + "-ssh", start.AddSeconds(8));
+            // The gone job's row is deleted once the schedule is loaded, so its updates find no row.
+            AddOneTimeJob(goneJob, second, runId + "-ssh", start.AddSeconds(12));
             // Due after the service reloads its schedule, 30 s after the start.
             AddOneTimeJob(localJob, local, runId + "-local", start.AddSeconds(40));
 
@@ -66,6 +68,11 @@ namespace DalbeBex.Tests
             {
                 await host.StartAsync();
                 DateTime deadline = DateTime.Now.AddSeconds(90);
+                while (DateTime.Now < deadline && !ReadLog(logFile, logStart).Contains("==> 5" + Environment.NewLine))
+                {
+                    await Task.Delay(100);
+                }
+                Execute("DELETE FROM \"" + schema + "\".tbl_scheduler WHERE jobid = @JobId", ("JobId", goneJob));
                 while (DateTime.Now < deadline && !(History(sshJob).Rows.Count == 2 && History(localJob).Rows.Count == 1 && ReadLog(logFile, logStart).Contains("Task failed to run")))
                 {
                     await Task.Delay(500);
