@@ -258,8 +258,7 @@ namespace DalbeBex
             writeInfoLogEntry("Add Scheduler History");
             // Jobs finish on their own tasks, so each call uses a connection of its own.
             using NpgsqlConnection conn = new NpgsqlConnection(dbModel.ConnectionString());
-            // These are declared outside the loop, so a PENDING file records the times of the file
-            // before it, or DateTime's default for the first file.
+            // These are reset for each file, so a PENDING file records DateTime's default.
             DateTime startTime = new DateTime();
             DateTime endTime = new DateTime();
             try
@@ -272,6 +271,8 @@ namespace DalbeBex
                 {
                     for (var j = 0; j < opNameChk.Length; j++)
                     {
+                        startTime = new DateTime();
+                        endTime = new DateTime();
                         ProjectInfo info = new ProjectInfo();
                         SSHClientInfo sshInfo = new SSHClientInfo();
                         string sqlStr = "SELECT * FROM \"" + sSchema + "\".\"tbl_projectdetails\" where projectid = @ProjectId";
