@@ -119,7 +119,7 @@ namespace DalbeBex.Tests
 
         private static DateTime ToSeconds(JToken isoTime)
         {
-            DateTime local = DateTimeOffset.Parse(isoTime.ToString()).LocalDateTime;
+            DateTime local = DateTime.SpecifyKind(DateTime.Parse(isoTime.ToString()), DateTimeKind.Utc).ToLocalTime();
             return local.AddTicks(-(local.Ticks % TimeSpan.TicksPerSecond));
         }
 
