@@ -14,7 +14,7 @@ fi
 install -m 0755 stubs/papermill /usr/local/bin/papermill
 
 # PostgreSQL: the role and database that appsettings.json holds encrypted.
-pg_ctlcluster 15 main status >/dev/null 2>&1 || pg_ctlcluster 15 main start
+pg_isready -q || pg_ctlcluster 15 main start
 runuser -u postgres -- psql -q -v ON_ERROR_STOP=1 <<'SQL'
 SELECT 'CREATE ROLE dalbebex LOGIN PASSWORD ''dalbebex'''
 WHERE NOT EXISTS (SELECT FROM pg_roles WHERE rolname = 'dalbebex')\gexec
@@ -29,4 +29,4 @@ echo 'dalbebex:dalbebex' | chpasswd
 printf 'ListenAddress 127.0.0.1\nPasswordAuthentication yes\n' > /etc/ssh/sshd_config.d/dalbebex.conf
 mkdir -p /run/sshd
 ssh-keygen -A >/dev/null
-pgrep -x sshd >/dev/null || /usr/sbin/sshd
+(exec 3<>/dev/tcp/127.0.0.1/22) 2>/dev/null || /usr/sbin/sshd
