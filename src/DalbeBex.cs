@@ -54,8 +54,8 @@ namespace DalbeBex
             this.conn = new NpgsqlConnection(dbModel.ConnectionString());
             sSchema = GetSchema().SchemaName;
         }
-        #region Grant777Permission
-        private void Grant777Permission(string cmd)
+        #region GrantPermission
+        private void GrantPermission(string cmd)
         {
             // Escaping double quotes lets the command sit inside the double-quoted -c argument
             // built below.
@@ -622,7 +622,7 @@ namespace DalbeBex
                                     Directory.CreateDirectory(OpFileDir);
                                     if (isWindow == false) // unix is running here
                                     {
-                                        Grant777Permission("sudo chmod 755 " + QuoteArgument(OpFileDir, false));
+                                        GrantPermission("sudo chmod 755 " + QuoteArgument(OpFileDir, false));
                                     }
                                 }
                                 sCmd = ExecPapermill(MultipleOpfiles[i], OpFilename, OpFileDir, isWindow);
