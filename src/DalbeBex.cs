@@ -35,7 +35,6 @@ namespace DalbeBex
         string strAppPath = AppDomain.CurrentDomain.BaseDirectory;
         bool lTaskRunning = false;
         string sSchema = String.Empty;
-        SSHManager sshManager;
 
         #endregion
 
@@ -206,7 +205,6 @@ namespace DalbeBex
             writeInfoLogEntry("Update Table");
             // Jobs finish on their own tasks, so each call uses a connection of its own.
             using NpgsqlConnection conn = new NpgsqlConnection(dbModel.ConnectionString());
-            string opFile = string.Empty;
             string sProjectid = string.Empty;
             // Only jobid is a parameter; the schema name is placed in the SQL text between double
             // quotes.
@@ -218,7 +216,6 @@ namespace DalbeBex
                 NpgsqlDataReader dr = myCommand.ExecuteReader(CommandBehavior.Default);
                 while (dr.Read())
                 {
-                    opFile = dr[0].ToString();
                     sProjectid = dr[1].ToString();
                 }
                 conn.Close();
@@ -331,10 +328,10 @@ namespace DalbeBex
                         }
                         else
                         {
-                            SSHManager sSHManager = new SSHManager();
+                            SSHManager sshManager = new SSHManager();
                             // On Linux the check and both reads go through SSHManager with the
                             // project's ssh address and credentials.
-                            if (sSHManager.DirectoryOrFileExists(sshInfo.IPAddress, sshInfo.UserName, sshInfo.Password, opNameChk[j].ToString().Replace(".html", ".ipynb")))
+                            if (sshManager.DirectoryOrFileExists(sshInfo.IPAddress, sshInfo.UserName, sshInfo.Password, opNameChk[j].ToString().Replace(".html", ".ipynb")))
                             {
                                 string data = SSHManager.ReadFileContent(sshInfo.IPAddress, sshInfo.UserName, sshInfo.Password, opNameChk[j].ToString().Replace(".html", ".ipynb"), false);
                                 JObject obj = JObject.Parse(data);
@@ -419,7 +416,6 @@ namespace DalbeBex
         {
             writeInfoLogEntry("4");
             string taskScheduler1 = string.Empty;
-            string taskScheduler2 = string.Empty;
             try
             {
                 taskScheduler1 = PsqlToXML();
@@ -454,7 +450,6 @@ namespace DalbeBex
             TaskScheduler.TriggerItemCollection triggerItems = new TaskScheduler.TriggerItemCollection();
             try
             {
-                NpgsqlCommand npgsqlCommand = new NpgsqlCommand();
                 // Fill leaves an already open connection open, so it is closed explicitly
                 // afterwards.
                 conn.Open();
@@ -611,7 +606,6 @@ namespace DalbeBex
                             OpFilename = Path.GetFileNameWithoutExtension(OpFilename) + DateTime.Now.ToString("yyyyMMddHHmmss") + Path.GetExtension(OpFilename);
                             string OpFileDir = Path.Combine(Path.GetDirectoryName(MultipleOpfiles[i]), "JobsOpFiles");
                             string sCmd = string.Empty;
-                            string decOp = string.Empty;
 
                             // The comparison is case-sensitive, so ".IPYNB" entries are skipped.
                             if (Path.GetExtension(MultipleOpfiles[i]) == ".ipynb")
