@@ -46,8 +46,7 @@ namespace DalbeBex
         public DalbeBex()
         {
             string filename = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "appsettings.json");
-            var getconnection = File.ReadAllText(Path.Combine(filename));
-            var data = JsonConvert.DeserializeObject<conn>(getconnection);
+            var data = JsonConvert.DeserializeObject<conn>(File.ReadAllText(filename));
             _shutdownFlag = false;
             dbModel = new DbModel(Secure.Decrypt(data.WorkerOptions.Host), data.WorkerOptions.Port, Secure.Decrypt(data.WorkerOptions.Username), Secure.Decrypt(data.WorkerOptions.Password), Secure.Decrypt(data.WorkerOptions.Database));
             this.conn = new NpgsqlConnection(dbModel.ConnectionString());
@@ -224,7 +223,7 @@ namespace DalbeBex
             {
                 cmd.CommandText = "UPDATE \"" + sSchema + "\".\"tbl_scheduler\" SET opdir=@OpDir,triggerdate=@TriggerDate WHERE jobid = @JobId";
 
-                NpgsqlParameter p1 = new NpgsqlParameter("@OpDir", opFileDir.ToString());
+                NpgsqlParameter p1 = new NpgsqlParameter("@OpDir", opFileDir);
                 NpgsqlParameter p2 = new NpgsqlParameter("@TriggerDate", DateTime.Now);
                 NpgsqlParameter p3 = new NpgsqlParameter("@JobId", jobId);
                 cmd.Parameters.Add(p1);
@@ -263,7 +262,7 @@ namespace DalbeBex
 
                 string status = string.Empty;
                 int i = 0;
-                string[] opNameChk = opFileDir.ToString().Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries);
+                string[] opNameChk = opFileDir.Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries);
                 if (opNameChk != null && opNameChk.Length > 0)
                 {
                     for (var j = 0; j < opNameChk.Length; j++)
@@ -290,7 +289,7 @@ namespace DalbeBex
                                 info.GitPassword = dt["gitpassword"].ToString();
                                 info.GitEmail = dt["gitemail"].ToString();
                                 // Only the exact text "Y" selects the local Windows branch.
-                                info.IsWindows = dt["iswindows"].ToString() == "Y" ? true : false;
+                                info.IsWindows = dt["iswindows"].ToString() == "Y";
                                 sshInfo.IPAddress = dt["sship"].ToString();
                                 sshInfo.UserName = dt["sshusername"].ToString();
                                 sshInfo.Password = dt["sshpwd"].ToString();
@@ -306,7 +305,7 @@ namespace DalbeBex
                             // path with .ipynb.
                             if (File.Exists(opNameChk[j].Replace(".html", ".ipynb")))
                             {
-                                JObject obj = JObject.Parse(File.ReadAllText(opNameChk[j].ToString().Replace(".html", ".ipynb")));
+                                JObject obj = JObject.Parse(File.ReadAllText(opNameChk[j].Replace(".html", ".ipynb")));
                                 // A missing metadata key makes an indexer return null and the next
                                 // lookup throw, which ends the whole method in the catch below.
                                 JToken endTimeSr = obj["metadata"]["papermill"]["end_time"];
@@ -318,8 +317,8 @@ namespace DalbeBex
                                 JToken startTimeSr = obj["metadata"]["papermill"]["start_time"];
                                 DateTimeOffset startTimeGenStatus = DateTimeOffset.Parse(startTimeSr.ToString());
                                 startTime = TimeZone.CurrentTimeZone.ToLocalTime(startTimeGenStatus.DateTime);
-                                string fileData = File.ReadAllText(opNameChk[j].ToString().Replace(".html", ".ipynb"));
-                                status = fileData.Contains("papermill-error-cell") == true ? "FAIL" : "SUCCESS";
+                                string fileData = File.ReadAllText(opNameChk[j].Replace(".html", ".ipynb"));
+                                status = fileData.Contains("papermill-error-cell") ? "FAIL" : "SUCCESS";
                             }
                             else
                             {
@@ -331,9 +330,9 @@ namespace DalbeBex
                             SSHManager sshManager = new SSHManager();
                             // On Linux the check and both reads go through SSHManager with the
                             // project's ssh address and credentials.
-                            if (sshManager.DirectoryOrFileExists(sshInfo.IPAddress, sshInfo.UserName, sshInfo.Password, opNameChk[j].ToString().Replace(".html", ".ipynb")))
+                            if (sshManager.DirectoryOrFileExists(sshInfo.IPAddress, sshInfo.UserName, sshInfo.Password, opNameChk[j].Replace(".html", ".ipynb")))
                             {
-                                string data = SSHManager.ReadFileContent(sshInfo.IPAddress, sshInfo.UserName, sshInfo.Password, opNameChk[j].ToString().Replace(".html", ".ipynb"), false);
+                                string data = SSHManager.ReadFileContent(sshInfo.IPAddress, sshInfo.UserName, sshInfo.Password, opNameChk[j].Replace(".html", ".ipynb"), false);
                                 JObject obj = JObject.Parse(data);
                                 JToken endTimeSr = obj["metadata"]["papermill"]["end_time"];
                                 DateTimeOffset endTimeGenStatus = DateTimeOffset.Parse(endTimeSr.ToString());
@@ -343,8 +342,8 @@ namespace DalbeBex
                                 startTime = TimeZone.CurrentTimeZone.ToLocalTime(startTimeGenStatus.DateTime);
                                 // Unlike the Windows branch, the error marker is searched in the
                                 // HTML output here, not in the notebook.
-                                string fileData = SSHManager.ReadFileContent(sshInfo.IPAddress, sshInfo.UserName, sshInfo.Password, opNameChk[j].ToString(), false);
-                                status = fileData.Contains("papermill-error-cell") == true ? "FAIL" : "SUCCESS";
+                                string fileData = SSHManager.ReadFileContent(sshInfo.IPAddress, sshInfo.UserName, sshInfo.Password, opNameChk[j], false);
+                                status = fileData.Contains("papermill-error-cell") ? "FAIL" : "SUCCESS";
                             }
                             else
                             {
@@ -504,7 +503,7 @@ namespace DalbeBex
             {
                 writeInfoLogEntry("Error: loading Data: " + exception.Message);
             }
-            return ("");
+            return "";
 
         }
         #endregion
@@ -771,7 +770,7 @@ namespace DalbeBex
                 {
                     Directory.CreateDirectory(LogPath);
                 }
-                string logMsg = DateTime.Now.ToShortDateString().ToString() + " " + DateTime.Now.ToLongTimeString().ToString() + " ==> ";
+                string logMsg = DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + " ==> ";
 
                 string fileName = DateTime.Now.Day.ToString() + "_" + DateTime.Now.Month.ToString() + "_" + DateTime.Now.Year.ToString();
 
