@@ -294,7 +294,7 @@ namespace DalbeBex
                                 sshInfo.UserName = dt["sshusername"].ToString();
                                 sshInfo.Password = dt["sshpwd"].ToString();
                                 sshInfo.HostName = dt["sshhostname"].ToString();
-                                info.sSHClientInfo = sshInfo;
+                                info.SSHClientInfo = sshInfo;
                             }
 
                         }
@@ -308,15 +308,15 @@ namespace DalbeBex
                                 JObject obj = JObject.Parse(File.ReadAllText(opNameChk[j].Replace(".html", ".ipynb")));
                                 // A missing metadata key makes an indexer return null and the next
                                 // lookup throw, which ends the whole method in the catch below.
-                                JToken endTimeSr = obj["metadata"]["papermill"]["end_time"];
-                                DateTimeOffset endTimeGenStatus = DateTimeOffset.Parse(endTimeSr.ToString());
+                                JToken endTimeToken = obj["metadata"]["papermill"]["end_time"];
+                                DateTimeOffset endTimeOffset = DateTimeOffset.Parse(endTimeToken.ToString());
                                 // DateTimeOffset.DateTime drops the offset and ToLocalTime then
                                 // treats the value as UTC. For example, 10:00 with offset +00:00
                                 // becomes 10:00 UTC shown in local time.
-                                endTime = TimeZone.CurrentTimeZone.ToLocalTime(endTimeGenStatus.DateTime);
-                                JToken startTimeSr = obj["metadata"]["papermill"]["start_time"];
-                                DateTimeOffset startTimeGenStatus = DateTimeOffset.Parse(startTimeSr.ToString());
-                                startTime = TimeZone.CurrentTimeZone.ToLocalTime(startTimeGenStatus.DateTime);
+                                endTime = TimeZone.CurrentTimeZone.ToLocalTime(endTimeOffset.DateTime);
+                                JToken startTimeToken = obj["metadata"]["papermill"]["start_time"];
+                                DateTimeOffset startTimeOffset = DateTimeOffset.Parse(startTimeToken.ToString());
+                                startTime = TimeZone.CurrentTimeZone.ToLocalTime(startTimeOffset.DateTime);
                                 string fileData = File.ReadAllText(opNameChk[j].Replace(".html", ".ipynb"));
                                 status = fileData.Contains("papermill-error-cell") ? "FAIL" : "SUCCESS";
                             }
@@ -334,12 +334,12 @@ namespace DalbeBex
                             {
                                 string data = SSHManager.ReadFileContent(sshInfo.IPAddress, sshInfo.UserName, sshInfo.Password, opNameChk[j].Replace(".html", ".ipynb"), false);
                                 JObject obj = JObject.Parse(data);
-                                JToken endTimeSr = obj["metadata"]["papermill"]["end_time"];
-                                DateTimeOffset endTimeGenStatus = DateTimeOffset.Parse(endTimeSr.ToString());
-                                endTime = TimeZone.CurrentTimeZone.ToLocalTime(endTimeGenStatus.DateTime);
-                                JToken startTimeSr = obj["metadata"]["papermill"]["start_time"];
-                                DateTimeOffset startTimeGenStatus = DateTimeOffset.Parse(startTimeSr.ToString());
-                                startTime = TimeZone.CurrentTimeZone.ToLocalTime(startTimeGenStatus.DateTime);
+                                JToken endTimeToken = obj["metadata"]["papermill"]["end_time"];
+                                DateTimeOffset endTimeOffset = DateTimeOffset.Parse(endTimeToken.ToString());
+                                endTime = TimeZone.CurrentTimeZone.ToLocalTime(endTimeOffset.DateTime);
+                                JToken startTimeToken = obj["metadata"]["papermill"]["start_time"];
+                                DateTimeOffset startTimeOffset = DateTimeOffset.Parse(startTimeToken.ToString());
+                                startTime = TimeZone.CurrentTimeZone.ToLocalTime(startTimeOffset.DateTime);
                                 // Unlike the Windows branch, the error marker is searched in the
                                 // HTML output here, not in the notebook.
                                 string fileData = SSHManager.ReadFileContent(sshInfo.IPAddress, sshInfo.UserName, sshInfo.Password, opNameChk[j], false);
@@ -414,14 +414,14 @@ namespace DalbeBex
         private void loadItems()
         {
             writeInfoLogEntry("4");
-            string taskScheduler1 = string.Empty;
+            string schedulerXml = string.Empty;
             try
             {
-                taskScheduler1 = PsqlToXML();
+                schedulerXml = PsqlToXML();
                 try
                 {
                     writeInfoLogEntry("5");
-                    var triggerItems = TaskScheduler.TriggerItemCollection.FromXML(taskScheduler1);
+                    var triggerItems = TaskScheduler.TriggerItemCollection.FromXML(schedulerXml);
                     _taskScheduler.TriggerItems.AddRange(triggerItems, OnTrigger);
                 }
                 catch (Exception ex)

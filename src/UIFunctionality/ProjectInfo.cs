@@ -15,6 +15,6 @@ namespace UIFunctionality
         public string GitPassword { get; set; }
         public string GitEmail { get; set; }
         public bool IsWindows { get; set; }
-        public SSHClientInfo sSHClientInfo { get; set; }
+        public SSHClientInfo SSHClientInfo { get; set; }
     }
 }
